@@ -137,7 +137,7 @@ public sealed class MainForm : Form
         // BuildUi must come first: ApplyLayout walks _placed and sets fonts on the control fields
         // that BuildUi assigns.
         BuildUi();
-        ApplyLayout(DeviceDpi);                         // dựng cỡ ban đầu + vẽ cảnh
+        ApplyLayout(BrilaTroCompat.Compat.DeviceDpi(this));                         // dựng cỡ ban đầu + vẽ cảnh
 
         _lifetime = new GameSessionLifetime(this,
             () => _busy || HasGame,
@@ -514,6 +514,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Khi kéo sang màn hình có DPI khác, dựng lại bố cục theo DPI mới.
     /// </summary>
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -522,6 +523,7 @@ public sealed class MainForm : Form
         // Chưa hiện lần nào thì căn giữa lại theo cỡ mới.
         if (!_shown && !_demo) CenterOnScreen();
     }
+#endif
 
     protected override void OnLoad(EventArgs e)
     {

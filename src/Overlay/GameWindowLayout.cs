@@ -192,7 +192,7 @@ namespace SolvoVel.Overlay
         /// <summary>Vị trí đã lưu (null nếu thiếu X hoặc Y).</summary>
         [JsonIgnore] public Point? Window => WindowX is { } x && WindowY is { } y ? new Point(x, y) : (Point?)null;
         /// <summary>Client đã lưu (null nếu thiếu hoặc không dương).</summary>
-        [JsonIgnore] public Size? Client => ClientWidth is { > 0 } w && ClientHeight is { > 0 } h
+        [JsonIgnore] public Size? Client => ClientWidth is int w and > 0 && ClientHeight is int h and > 0
             ? new Size(w, h) : (Size?)null;
 
         public static GameWindowSettings Load(string? dataDir)

@@ -471,7 +471,7 @@ namespace SolvoVel.Overlay
             var cli = _tracker.ClientRect;
             if (wnd.IsEmpty || cli.IsEmpty) return false;
             // A demo scale of 1.5 gives 144 DPI; otherwise the game window's own DPI is used.
-            int win_dpi = DemoDpiScale is float sc ? (int)Math.Round(sc * 96) : Native.GetDpiForWindow(_tracker.Window);
+            int win_dpi = DemoDpiScale is float sc ? (int)Math.Round(sc * 96) : (int)Native.GetDpiForWindow(_tracker.Window);
             // Height of the non-client strip above the client area, that is the title bar plus the
             // top border.
             int strip = cli.Top - wnd.Top;

@@ -64,7 +64,7 @@ internal static class OverlayDemo
         // laid out, then writes "X<tab>Y". TestFreePositions compares that text with the point it
         // dragged to.
         Brand brand = Brand.Load();
-        using var o = new OverlayController(brand, Strings.Load(brand), null, data, debug: true);
+        using var o = new OverlayController(brand, Strings.Load(brand), null, data);
         o.SetTableOpen(true);
         Pump(200);
         File.WriteAllText(Path.Combine(data, "restored-position.txt"), $"{o.TableBounds.X}\t{o.TableBounds.Y}");
@@ -120,7 +120,7 @@ internal static class OverlayDemo
             Pump(150);
 
             Brand brand = Brand.Load();
-            using var overlay = new OverlayController(brand, Strings.Load(brand), null, data, debug: true);
+            using var overlay = new OverlayController(brand, Strings.Load(brand), null, data);
             // One controller is attached and its table opened once; all cases reuse it and only
             // change its simulated scale.
             overlay.AttachWindow(game);
