@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Net.Http;
 using System.Net.Sockets;
 using Xunit;
@@ -50,6 +53,24 @@ namespace SolvoVel.Tests
             Assert.Equal(Texts.Get("status.loginFailed", ("message", "sai")), ErrorText.LoginFailed(Texts, "sai"));
             Assert.Equal(Texts.Get("status.loginFailedDefault"), ErrorText.LoginFailed(Texts, " "));
             Assert.Equal(Texts.Get("error.unexpected"), ErrorText.StartupReason(Texts, new NullReferenceException()));
+        }
+
+        [Fact]
+        public void EveryKeyTheSourceAsksForHasAText()
+        {
+            string src = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "src"));
+            var table = JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(EmbeddedFiles.ReadText("strings.vi.json"));
+            // Keys are dotted literals: passed to Get, Tip, Lbl or Link, picked by a ternary, or mapped in a switch.
+            var key = new Regex("\"([a-z]+(?:\\.[a-zA-Z0-9]+)+)\"");
+            var asked = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
+                .SelectMany(f => File.ReadAllLines(f))
+                .Where(l => Regex.IsMatch(l, "(Get|Tip|Lbl|Link|Header|Hint)\\(|\\? \"|=> \"[a-z]+\\."))
+                .SelectMany(l => key.Matches(l).Cast<Match>().Select(m => m.Groups[1].Value))
+                .Where(k => !Regex.IsMatch(k, "\\.(json|exe|dll|config|md|png|log|sol)$"))
+                .Distinct().ToList();
+            Assert.Contains("button.shotTableHide", asked);
+            Assert.Contains("server.status.maintenance", asked);
+            Assert.Empty(asked.Where(k => !table.ContainsKey(k)));
         }
 
         private static void Put(string dir, string rel, string text = "x")
