@@ -531,6 +531,7 @@ namespace SolvoVel
                     // Applied before the field error because ApplyCaptcha clears the captcha
                     // error; the other order would wipe a server-reported code error.
                     if (res.NewCaptcha != null) ApplyCaptcha(res.NewCaptcha);
+                    SetStatus("", false);
                     // A known field gets its message under that field; an unknown or missing field
                     // goes to the status line.
                     if (res.Field != null && FieldLabel(res.Field) is Label fl)

@@ -156,6 +156,14 @@ namespace SolvoVel.Tests
             var sent = svc.Seen.Last().Payload.Value;
             Assert.Equal("1234", sent.GetProperty("captchaCode").GetString());
             Assert.True(sent.GetProperty("ageConfirmed").GetBoolean());
+
+            // The dialog puts the refusal under the code box and clears its "creating" status line.
+            var brand = Brand.Load();
+            using var dlg = new RegisterForm(brand, Strings.Load(brand), auth, Config(), _ => { });
+            await dlg.LoadCaptchaAsync();
+            (dlg.UserText, dlg.PasswordText, dlg.ConfirmText, dlg.AgeChecked, dlg.CaptchaText) = ("meo_moi", "matkhau1", "matkhau1", true, "1234");
+            await dlg.SubmitAsync();
+            Assert.Equal(("Mã sai", ""), (dlg.FieldError("captcha"), dlg.StatusText));
         }
     }
 }
