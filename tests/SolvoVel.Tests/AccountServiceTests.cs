@@ -15,8 +15,8 @@ using Xunit;
 namespace SolvoVel.Tests
 {
     /// <summary>
-    /// Sign-in, server list, captcha and sign-up through AuthClient's own code, against a handler that
-    /// decrypts the param field with the test key the way the account service does.
+    /// Sign-in, server list, captcha and sign-up through AuthClient's own code (and sign-up also through the
+    /// dialog), against a handler that decrypts the param field with the test key the way the account service does.
     /// </summary>
     public class AccountServiceTests
     {
