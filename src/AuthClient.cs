@@ -155,7 +155,7 @@ namespace SolvoVel
                             playUrl = pEl.GetString();
                         if (dEl.TryGetProperty("token", out JsonElement tEl) && tEl.ValueKind == JsonValueKind.String)
                             token = tEl.GetString();
-                        if (dEl.TryGetProperty("expiresIn", out JsonElement eEl) && eEl.TryGetInt32(out int ex))
+                        if (dEl.TryGetProperty("expiresIn", out JsonElement eEl) && eEl.ValueKind == JsonValueKind.Number && eEl.TryGetInt32(out int ex))
                             expiresIn = ex;
                     }
                 }

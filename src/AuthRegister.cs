@@ -218,7 +218,7 @@ namespace SolvoVel
             // Invalid Base64 gives null: GetCaptchaAsync then reports BadResponse, while
             // InterpretRegister stays Rejected without NewCaptcha.
             try { bytes = Convert.FromBase64String(image); } catch (FormatException) { return null; }
-            int expiresIn = data.TryGetProperty("expiresIn", out JsonElement e) && e.TryGetInt32(out int t) ? t : 0;
+            int expiresIn = data.TryGetProperty("expiresIn", out JsonElement e) && e.ValueKind == JsonValueKind.Number && e.TryGetInt32(out int t) ? t : 0;
             return new CaptchaChallenge { Enabled = true, Id = id!, Image = bytes, ExpiresInSeconds = expiresIn };
         }
 

@@ -108,7 +108,7 @@ namespace SolvoVel
             int panelStart = (int)Math.Ceiling(BaseWidth * panelLeft);
             FreeZone = new Rectangle(S(panelStart), 0, width - S(panelStart), height);
 
-            // Logo at the top-left of the free zone; Home/Zalo right-aligned at the panel's edge.
+            // Logo at the client's top-left, left of the free zone; Home/Zalo right-aligned at the panel's edge.
             Logo = R(14, 10, 150, 150);
             // With the defaults, padL is 642 and panelRight2 is 944, so the panel is 302 base
             // pixels wide and the controls sit at lx 660 with width lw 266.

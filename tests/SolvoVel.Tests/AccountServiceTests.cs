@@ -106,6 +106,12 @@ namespace SolvoVel.Tests
             Assert.Equal(LoginStatus.RateLimited, blocked.Status);
             Assert.Equal(20, blocked.RetryAfterSeconds);
             Assert.Equal(requests, svc.Seen.Count);
+
+            // A wrongly typed expiresIn keeps its zero default instead of failing the sign-in.
+            now = now.AddSeconds(30);
+            svc.Answer = (_, _) => Json(HttpStatusCode.OK, "{\"success\":true,\"data\":{\"playUrl\":\"https://play.test/?t=2\",\"expiresIn\":\"60\"}}");
+            var late = await auth.LoginAsync("meo", "đúng", "12", "dev1");
+            Assert.Equal((LoginStatus.Success, 0), (late.Status, late.ExpiresIn));
         }
 
         [Fact]
@@ -144,6 +150,10 @@ namespace SolvoVel.Tests
             Assert.Equal(CaptchaFetchStatus.Ok, ch.Status);
             Assert.Equal("c1", ch.Challenge.Id);
             Assert.Equal(4, ch.Challenge.Image.Length);
+            var answer = svc.Answer;
+            svc.Answer = (_, _) => Json(HttpStatusCode.OK, "{\"success\":true,\"data\":{\"id\":\"c0\",\"image\":\"" + png + "\",\"expiresIn\":null}}");
+            Assert.Equal(0, (await auth.GetCaptchaAsync()).Challenge.ExpiresInSeconds);
+            svc.Answer = answer;
 
             var res = await auth.RegisterAsync(new RegisterInput
             {
