@@ -32,7 +32,7 @@ namespace SolvoVel.Overlay
         /// </summary>
         private readonly Dictionary<int, long> _live = new Dictionary<int, long>();
         // Tiến trình đã chết, giữ trong TombstoneTtl để còn nhận con mồ côi: (created, diedAt).
-        private readonly Dictionary<int, (long, long)> _dead = new Dictionary<int, (long, long)>();
+        private readonly Dictionary<int, (long Created, long DiedAt)> _dead = new Dictionary<int, (long Created, long DiedAt)>();
 
         public GameProcessTree(IProcessSource src) { _src = src; }
 
@@ -96,12 +96,12 @@ namespace SolvoVel.Overlay
             }
             if (lostIdentity != null)
             {
-                var now2 = _src.Now();
+                var diedAt = _src.Now();
                 foreach (var pid in lostIdentity)
                 {
                     // The tombstone keeps the original creation time and the time the loss was
                     // noticed; together these bound the window used by IsChildOf.
-                    _dead[pid] = (_live[pid], now2);
+                    _dead[pid] = (_live[pid], diedAt);
                     _live.Remove(pid);
                 }
             }
@@ -110,7 +110,7 @@ namespace SolvoVel.Overlay
             {
                 // Example: a tomb with diedAt 1,000,000,000 expires once now exceeds
                 // 1,600,000,000, that is, more than 60 s later.
-                if (now - kv.Value.Item2 > TombstoneTtl)
+                if (now - kv.Value.DiedAt > TombstoneTtl)
                 {
                     (expired ?? (expired = new List<int>())).Add(kv.Key);
                 }
@@ -130,7 +130,7 @@ namespace SolvoVel.Overlay
             var snap = _src.Snapshot();
             // Children rejected during this refresh are remembered so that later passes do not
             // query them again.
-            var maybe = new HashSet<int>(); // pid đã bị loại trong lần lấy mẫu này
+            var rejected = new HashSet<int>(); // pid đã bị loại trong lần lấy mẫu này
             var grew = true;
             // Passes repeat until one adds nothing, because a grandchild can come before its
             // parent in the snapshot. For example, pass one adds a child and pass two adds that
@@ -142,7 +142,7 @@ namespace SolvoVel.Overlay
                 {
                     // Skips self-parented entries, pids already tracked, and pids rejected earlier
                     // in this refresh.
-                    if (child == parent || _live.ContainsKey(child) || maybe.Contains(child))
+                    if (child == parent || _live.ContainsKey(child) || rejected.Contains(child))
                     {
                         continue;
                     }
@@ -151,18 +151,18 @@ namespace SolvoVel.Overlay
                     {
                         continue;
                     }
-                    if (!_src.TryGetInfo(child, out var cc, out var alive))
+                    if (!_src.TryGetInfo(child, out var childCreated, out var alive))
                     {
-                        maybe.Add(child); // không đo được: bỏ qua trong lần lấy mẫu này
+                        rejected.Add(child); // không đo được: bỏ qua trong lần lấy mẫu này
                         continue;
                     }
-                    if (!alive || !IsChildOf(parent, cc))
+                    if (!alive || !IsChildOf(parent, childCreated))
                     {
-                        maybe.Add(child); // đã chết hoặc không phải con thật của cha
+                        rejected.Add(child); // đã chết hoặc không phải con thật của cha
                         continue;
                     }
                     // An accepted child enters _live with its creation time.
-                    _live[child] = cc;
+                    _live[child] = childCreated;
                     // Removing the child from the tomb keeps each pid in at most one of the two
                     // maps.
                     _dead.Remove(child);
@@ -182,9 +182,9 @@ namespace SolvoVel.Overlay
         private bool IsChildOf(int ppid, long childCreated)
         {
             // Live parent: the child must have been created no earlier than the parent.
-            if (_live.TryGetValue(ppid, out var init))
+            if (_live.TryGetValue(ppid, out var parentCreated))
             {
-                return childCreated >= init;
+                return childCreated >= parentCreated;
             }
             if (!_dead.TryGetValue(ppid, out var tomb))
             {
@@ -192,7 +192,7 @@ namespace SolvoVel.Overlay
             }
             // Tombstoned parent: for example, a tomb of (created 100, diedAt 500) accepts a child
             // created at 250 and rejects one created at 50 or 600.
-            if (childCreated < tomb.Item1 || childCreated > tomb.Item2)
+            if (childCreated < tomb.Created || childCreated > tomb.DiedAt)
             {
                 return false;
             }
@@ -200,7 +200,7 @@ namespace SolvoVel.Overlay
             // could be that process's child and is refused, while one created at 250 predates it
             // and is accepted. If the pid cannot be queried, or reports the tomb's own creation
             // time, the child is accepted.
-            return !(_src.TryGetInfo(ppid, out var c, out _) && c != tomb.Item1 && childCreated >= c);
+            return !(_src.TryGetInfo(ppid, out var c, out _) && c != tomb.Created && childCreated >= c);
         }
     }
 
