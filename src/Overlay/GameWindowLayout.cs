@@ -78,8 +78,7 @@ namespace SolvoVel.Overlay
             // A saved client counts only when both sides are positive.
             var hasSaved = savedClient.HasValue && savedClient.Value.Width > 0 && savedClient.Value.Height > 0;
             var restored = hasSaved && RememberPosition && savedWindow.HasValue;
-            var idx = src;
-            var s = screens[idx];
+            var s = screens[src];
             // Client đã lưu nhân tỷ lệ savedDpi→màn đích; không có thì gốc × DPI/96.
             var dpiRatio = savedDpi > 0 ? (double)s.Dpi / savedDpi : 1.0;
             // Example: a client saved as 1200×720 at 96 DPI and placed on a 144 DPI screen becomes
@@ -115,12 +114,12 @@ namespace SolvoVel.Overlay
             var availW = Math.Max(1, screen.Work.Width - frame.Width);
             var availH = Math.Max(1, screen.Work.Height - frame.Height);
             // Trần 0.75 vùng làm việc, nhưng không dưới gốc.
-            var localW = Math.Max(baseW, screen.Work.Width * MaxWorkAreaFraction - frame.Width);
-            var localH = Math.Max(baseH, screen.Work.Height * MaxWorkAreaFraction - frame.Height);
+            var capW = Math.Max(baseW, screen.Work.Width * MaxWorkAreaFraction - frame.Width);
+            var capH = Math.Max(baseH, screen.Work.Height * MaxWorkAreaFraction - frame.Height);
             // Tỷ lệ lớn nhất không vượt mọi ràng buộc.
             var ceiling = Math.Min(MaxScale, Math.Min(
-                Math.Min(localW, availW) / baseW,
-                Math.Min(localH, availH) / baseH));
+                Math.Min(capW, availW) / baseW,
+                Math.Min(capH, availH) / baseH));
             // Tỷ lệ yêu cầu: cạnh nhỏ hơn theo aspect.
             var need = Math.Min(
                 Math.Max(1f, client.Width) / baseW,
@@ -148,7 +147,7 @@ namespace SolvoVel.Overlay
             }
             var scale = (dpi > 0 ? dpi : 96) / 96.0;
             // Example: 120 DPI gives 1250×750; 1252×749 still matches, but 1253×750 does not.
-            return Near(client, (int)Math.Round(1000.0 * scale), (int)Math.Round(600.0 * scale));
+            return Near(client, (int)Math.Round(BaseWidth * scale), (int)Math.Round(BaseHeight * scale));
         }
 
         private static bool Near(Size s, int w, int h) =>

@@ -26,7 +26,7 @@ namespace SolvoVel.Overlay {
         public bool TryRead(IntPtr hwnd, out GameWindowState state) {
             state = default(GameWindowState);
             if (!Native.IsWindow(hwnd) || !Native.IsWindowVisible(hwnd)) return false;
-            bool expand = Native.IsIconic(hwnd);
+            bool minimized = Native.IsIconic(hwnd);
             var outer = Native.WindowRect(hwnd);
             var origin = new Native.POINT();
             // ClientToScreen on (0,0) gives the client's top-left on screen, so subtracting the
@@ -36,7 +36,7 @@ namespace SolvoVel.Overlay {
             int left = origin.X - outer.Left;
             int top = origin.Y - outer.Top;
             // thu nhỏ hoặc khung lạ → bỏ qua.
-            if (expand || left < 0 || top < 0 || left * 2 >= outer.Width || top >= outer.Height) return false;
+            if (minimized || left < 0 || top < 0 || left * 2 >= outer.Width || top >= outer.Height) return false;
             int bottom = left; // mặc định viền dưới bằng viền bên
             Native.RECT cr;
             // The client height is trusted only when the client width matches the outer width
