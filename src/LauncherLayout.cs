@@ -79,29 +79,29 @@ namespace SolvoVel
             if (ratio < 0.4f || ratio > 0.75f) ratio = (float)DefaultImageSize.Height / DefaultImageSize.Width;
             panelLeft = Compat.Clamp(panelLeft, 0.5f, 0.8f);
             // DPI scales below 0.5 are raised to 0.5.
-            float d = Math.Max(0.5f, dpiScale);
+            float scale = Math.Max(0.5f, dpiScale);
             if (workArea is Size area && area.Width > 0 && area.Height > 0)
             {
                 Size chrome = frame ?? Size.Empty;
                 // Shrink (down to 60%) so the window plus its frame fits within 96% of the work area.
-                float fw = (area.Width * 0.96f - chrome.Width) / (BaseWidth * d);
+                float fw = (area.Width * 0.96f - chrome.Width) / (BaseWidth * scale);
                 // fh divides by the scaled base height. For example, a 1280×720 work area at 150%
                 // with no frame gives fw = 1228.8/1440 ≈ 0.853 and fh = 691.2/810.4 ≈ 0.853, so K
                 // ≈ 1.28 and the client is about 1228 pixels wide.
-                float fh = (area.Height * 0.96f - chrome.Height) / (BaseWidth * ratio * d);
+                float fh = (area.Height * 0.96f - chrome.Height) / (BaseWidth * ratio * scale);
                 float w = Math.Min(1f, Math.Min(fw, fh));
                 // K never rises above the DPI scale and never falls below 60% of it; on a very
                 // small work area the 60% floor wins over fitting.
-                if (w < 1f) d *= Math.Max(0.6f, w);
+                if (w < 1f) scale *= Math.Max(0.6f, w);
             }
-            K = d;
+            K = scale;
 
             // At K = 1 with the default image this gives 960 wide and round(540.3) = 540 high.
-            int width = (int)Math.Round(BaseWidth * d), height = (int)Math.Round(width * ratio);
+            int width = (int)Math.Round(BaseWidth * scale), height = (int)Math.Round(width * ratio);
             Client = new Size(width, height);
             // The base-space height (BaseWidth × ratio, 540 for the default image), used below to
             // place the panel's bottom edge.
-            int panelRight = (int)Math.Round(BaseWidth * ratio);
+            int baseHeight = (int)Math.Round(BaseWidth * ratio);
 
             // Rounding up keeps the panel at or right of the panelLeft fraction: 0.66 × 960 =
             // 633.6 becomes 634.
@@ -110,15 +110,15 @@ namespace SolvoVel
 
             // Logo at the client's top-left, left of the free zone; Home/Zalo right-aligned at the panel's edge.
             Logo = R(14, 10, 150, 150);
-            // With the defaults, padL is 642 and panelRight2 is 944, so the panel is 302 base
+            // With the defaults, padL is 642 and panelRight is 944, so the panel is 302 base
             // pixels wide and the controls sit at lx 660 with width lw 266.
-            int padL = panelStart + 8, panelRight2 = BaseWidth - 16, pr = panelRight2 - padL;
-            int lx = padL + 18, lw = pr - 36;
-            Home = R(panelRight2 - 34, 10, 34, 30);
-            Zalo = R(panelRight2 - 34 - 8 - 54, 10, 54, 30);
+            int padL = panelStart + 8, panelRight = BaseWidth - 16, panelWidth = panelRight - padL;
+            int lx = padL + 18, lw = panelWidth - 36;
+            Home = R(panelRight - 34, 10, 34, 30);
+            Zalo = R(panelRight - 34 - 8 - 54, 10, 54, 30);
 
-            int panelTop = 50, panelBottom = panelRight - 16;
-            Panel = R(padL, panelTop, pr, panelBottom - panelTop);
+            int panelTop = 50, panelBottom = baseHeight - 16;
+            Panel = R(padL, panelTop, panelWidth, panelBottom - panelTop);
 
             // Rows stack from the top: each label is 20 high, then its 26-high field and a 12 gap
             // (y += 38).

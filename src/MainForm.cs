@@ -395,10 +395,10 @@ public sealed class MainForm : Form
         float s = _scaleOverride ?? dpi / 96f;
         // Before the handle exists, the screen under the cursor is used, the same screen
         // CenterOnScreen picks.
-        var screen = (IsHandleCreated ? Screen.FromControl(this) : Screen.FromPoint(Cursor.Position)).WorkingArea;
+        var workArea = (IsHandleCreated ? Screen.FromControl(this) : Screen.FromPoint(Cursor.Position)).WorkingArea;
         // The last argument is the window frame size: for a window of 116×139 around a 100×100
         // client area, it yields 16×39.
-        _layout = new LauncherLayout(s, _bgSource?.Size, _brand.PanelLeft, screen.Size, SizeFromClientSize(new Size(100, 100)) - new Size(100, 100));
+        _layout = new LauncherLayout(s, _bgSource?.Size, _brand.PanelLeft, workArea.Size, SizeFromClientSize(new Size(100, 100)) - new Size(100, 100));
         var t = _layout;
 
         SuspendLayout();
@@ -1233,14 +1233,14 @@ public sealed class MainForm : Form
         // c) chữ vừa trong ô
         foreach (var ctrl in new Control[] { _chkRemember, _lnkForgot, _lnkClearAccounts, _lnkClearCache, _btnRegister, _btnShotTable, _btnLogin, _btnRefresh })
         {
-            var text = TextRenderer.MeasureText(ctrl.Text, ctrl.Font);
+            var textSize = TextRenderer.MeasureText(ctrl.Text, ctrl.Font);
             // Check boxes get S(20) added for the box glyph. Example: 120 px of text plus 20 px of
             // padding in a 130 px box fails.
             int padding = ctrl is CheckBox ? t.S(20) : 0;            // chừa hộp tích
-            if (text.Width + padding > ctrl.Width)
+            if (textSize.Width + padding > ctrl.Width)
             {
                 ok = false;
-                log.WriteLine($"KHÔNG ĐẠT chữ '{ctrl.Text}' rộng {text.Width + padding} > ô {ctrl.Width}");
+                log.WriteLine($"KHÔNG ĐẠT chữ '{ctrl.Text}' rộng {textSize.Width + padding} > ô {ctrl.Width}");
             }
         }
 
