@@ -155,8 +155,8 @@ namespace SolvoVel
                             playUrl = pEl.GetString();
                         if (dEl.TryGetProperty("token", out JsonElement tEl) && tEl.ValueKind == JsonValueKind.String)
                             token = tEl.GetString();
-                        if (dEl.TryGetProperty("expiresIn", out JsonElement eEl) && eEl.ValueKind == JsonValueKind.Number && eEl.TryGetInt32(out int ex))
-                            expiresIn = ex;
+                        if (dEl.TryGetProperty("expiresIn", out JsonElement eEl) && eEl.ValueKind == JsonValueKind.Number && eEl.TryGetInt32(out int seconds))
+                            expiresIn = seconds;
                     }
                 }
             }
@@ -256,7 +256,7 @@ namespace SolvoVel
         {
             // NumberStyles.None turns only plain digits into a JSON number: "12" becomes 12, while
             // "+12", " 12" or a value too large for int is sent as a string.
-            object serverField = int.TryParse(serverId, System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n : (object)serverId;
+            object serverField = int.TryParse(serverId, System.Globalization.NumberStyles.None, CultureInfo.InvariantCulture, out int n) ? n : serverId;
             var jo = new Dictionary<string, object?>
             {
                 ["username"] = username,
@@ -267,8 +267,7 @@ namespace SolvoVel
                 ["nonce"] = NewNonce()
             };
             var jsonBytes = JsonSerializer.SerializeToUtf8Bytes(jo, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-            byte[] param = EncryptChunks(jsonBytes);
-            return Convert.ToBase64String(param);
+            return Convert.ToBase64String(EncryptChunks(jsonBytes));
         }
 
         public static string NewNonce() => Compat.ToHexLower(Compat.RandomBytes(16));
@@ -289,7 +288,7 @@ namespace SolvoVel
                 // The blocks are concatenated without separators, so each must be exactly k bytes
                 // for the payload to split back into blocks.
                 if (enc.Length != _k) throw new CryptographicException();
-                CompatExtensions.Write(ms, enc);
+                ms.Write(enc);
             }
             return ms.ToArray();
         }
