@@ -90,29 +90,28 @@ namespace SolvoVel
         private static Outcome EnsureOne(string root, string host)
         {
             string path = SettingsPath(root, host);
-            List<Field> f;
+            List<Field> fields;
             if (File.Exists(path))
             {
                 var fi = new FileInfo(path);
                 // A file that is a reparse point or larger than 64 KB is never read or rewritten.
                 if (fi.Attributes.HasFlag(FileAttributes.ReparsePoint) || fi.Length > 64 * 1024) return Outcome.Skipped;
-                List<Field> parsed = Parse(File.ReadAllBytes(path), host + "/settings");
-                if (parsed == null) return Outcome.Skipped;               // foreign shape; repair would be a guess
-                f = parsed;
-                Field k = f.Find(x => x.Name == "klimit");
+                fields = Parse(File.ReadAllBytes(path), host + "/settings");
+                if (fields == null) return Outcome.Skipped;               // foreign shape; repair would be a guess
+                Field k = fields.Find(x => x.Name == "klimit");
                 // A negative (unlimited) grant or one already at the bar is kept.
                 if (k != null && k.Type == AmfNumber && (k.Number < 0 || k.Number >= RequiredKb)) return Outcome.AlreadyEnough;
                 // A klimit stored as a non-number, or below RequiredKb, is removed and a new
                 // number appended at the end, so the other fields keep their order and values; for
                 // example, klimit 100 is replaced by -2 and the outcome is Raised.
-                if (k != null) f.Remove(k);
-                f.Add(Field.Num("klimit", GrantedKLimit));
-                Write(path, host + "/settings", f);
+                if (k != null) fields.Remove(k);
+                fields.Add(Field.Num("klimit", GrantedKLimit));
+                Write(path, host + "/settings", fields);
                 return Outcome.Raised;
             }
             // A new file sets the four flags false and klimit to GrantedKLimit, which the next run
             // reads as AlreadyEnough because it is negative.
-            f = new List<Field>
+            fields = new List<Field>
             {
                 Field.Flag("allow", false), Field.Flag("always", false),
                 Field.Flag("allowsecure", false), Field.Flag("alwayssecure", false),
@@ -124,7 +123,7 @@ namespace SolvoVel
             if (Directory.Exists(dir) && new DirectoryInfo(dir).Attributes.HasFlag(FileAttributes.ReparsePoint))
                 return Outcome.Skipped;
             Directory.CreateDirectory(dir);
-            Write(path, host + "/settings", f);
+            Write(path, host + "/settings", fields);
             return Outcome.Created;
         }
 
@@ -224,9 +223,9 @@ namespace SolvoVel
             var o = new byte[2 + 4 + bytes.Length];
             o[0] = 0x00;
             o[1] = 0xBF;
-            o[2] = (byte)((uint)bytes.Length >> 24);
-            o[3] = (byte)((uint)bytes.Length >> 16);
-            o[4] = (byte)((uint)bytes.Length >> 8);
+            o[2] = (byte)(bytes.Length >> 24);
+            o[3] = (byte)(bytes.Length >> 16);
+            o[4] = (byte)(bytes.Length >> 8);
             o[5] = (byte)bytes.Length;
             Buffer.BlockCopy(bytes, 0, o, 6, bytes.Length);
             return o;
