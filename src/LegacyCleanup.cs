@@ -91,7 +91,7 @@ namespace SolvoVel
                 if (ReadmeIsOurs(app)) Remove(app, ReadmeFile, removed, pending);
                 // Every other data file is removed whatever the DLL outcome.
                 foreach (string rel in Net48DataFiles)
-                    if (dllsGone || !(rel == "SolvoVel.exe.config"))
+                    if (dllsGone || rel != "SolvoVel.exe.config")
                         Remove(app, rel, removed, pending);
                 // Deletes Branding only when the removals above left it empty.
                 TryRemoveEmptyDir(app, "Branding");
