@@ -113,10 +113,10 @@ internal static class OverlayDemo
             // Mode 3 draws the legacy ruler across stage rows 580..600 for the reference
             // screenshot. The next Configure returns the window to mode 0 before the overlay is
             // attached.
-            Native.SendMessage(game, Configure, (nint)100, (nint)3); // fixed ở 100%
+            Native.SendMessage(game, Configure, 100, 3); // fixed ở 100%
             Pump(200);
             Shot(game, Path.Combine(outDir, "truoc_sua_thuoc_che_thanh_luc.png"));
-            Native.SendMessage(game, Configure, (nint)100, 0); // background mặc định
+            Native.SendMessage(game, Configure, 100, 0); // background mặc định
             Pump(150);
 
             Brand brand = Brand.Load();
@@ -137,7 +137,7 @@ internal static class OverlayDemo
                 string modeName = new[] { "mac_dinh", "phong_to", "toan_man_hinh" }[mode];
                 string name = $"{modeName}_dpi{dpi}";
                 int before = _failures;
-                Native.SendMessage(game, Configure, (nint)dpi, (nint)mode);
+                Native.SendMessage(game, Configure, dpi, mode);
                 // Only the overlay's scale factor changes; Windows DPI stays the same, as the
                 // final log line records.
                 overlay.DemoDpiScale = dpi / 100f;
@@ -154,7 +154,7 @@ internal static class OverlayDemo
                 // The strip from stage row 470 to 600 of the 1000×600 stage, mapped to screen
                 // pixels for this window size. The ruler and table must not overlap it after a
                 // reset, while the drag at the end of the case must be allowed to.
-                Rectangle legacyRuler = RulerLayout.MapStageRect(cr, spec, new Rectangle(0, 470, 1000, 130));
+                Rectangle legacyRuler = RulerLayout.MapStageRect(cr, spec, new Rectangle(0, RulerLayout.HudTop, 1000, 130));
                 Rectangle ruler = RulerLayout.RulerRect(cr, spec);
                 Check(!ruler.IntersectsWith(legacyRuler) && !overlay.TableBounds.IntersectsWith(legacyRuler),
                     name + ": thước/bảng ngoài HUD");
@@ -171,11 +171,11 @@ internal static class OverlayDemo
                 Check(Hit(Center(ruler)) == game && Hit(Center(power)) == game, name + ": thước/thanh lực xuyên chuột");
                 // Query kinds used here: 0 charging flag, 1 focus losses while charging, 2 shots,
                 // 3 power-bar clicks, 4 angle keys, 5 all mouse-downs, 8 current force.
-                int c0 = State(game, 5);
+                int clicksBefore = State(game, 5);
                 Click(panel); Pump(100);
-                Check(State(game, 5) == c0 + 1, name + ": click thân bảng được game nhận");
+                Check(State(game, 5) == clicksBefore + 1, name + ": click thân bảng được game nhận");
 
-                int c1 = State(game, 3);
+                int powerClicksBefore = State(game, 3);
                 Click(Center(power)); Pump(100);
                 Drag(new Point(power.Left + power.Width / 4, power.Top + power.Height / 2),
                     new Point(power.Left + power.Width * 3 / 4, power.Top + power.Height / 2));
@@ -183,7 +183,7 @@ internal static class OverlayDemo
                 // Expects +2 because the click and the drag both press inside the power bar. Each
                 // therefore sets the fake game's drag flag, and each release counts one power
                 // click.
-                Check(State(game, 3) == c1 + 2, name + ": click và kéo lực tới game");
+                Check(State(game, 3) == powerClicksBefore + 2, name + ": click và kéo lực tới game");
 
                 int angle0 = State(game, 4);
                 Key(Keys.Up, true); Pump(80); Key(Keys.Up, false); Pump(80);
@@ -196,7 +196,7 @@ internal static class OverlayDemo
 
                 Shot(game, Path.Combine(outDir, name + ".png"), overlay);
 
-                int ax = State(game, 1), aa = State(game, 2);
+                int interruptionsBefore = State(game, 1), shotsBefore = State(game, 2);
                 Key(Keys.Space, true); Pump(180);
                 // After 180 ms of holding Space, the game's 30 ms timer has raised the force. This
                 // snapshot is later compared to show the force kept rising through the two toggle
@@ -217,12 +217,12 @@ internal static class OverlayDemo
                     name + ": bấm Công thức khi giữ Space không ngắt lực/đổi focus");
                 // Unchanged interruption and shot counters mean the game neither lost activation
                 // nor fired while the button was used.
-                Check(State(game, 1) == ax && State(game, 2) == aa, name + ": không deactivate/không bắn sớm");
+                Check(State(game, 1) == interruptionsBefore && State(game, 2) == shotsBefore, name + ": không deactivate/không bắn sớm");
                 if (dpi == 150 && mode == 2)
                     Shot(game, Path.Combine(outDir, "giu_space_bang_tu_an.png"), overlay);
                 Key(Keys.Space, false); Pump(150);
                 // Releasing Space must add exactly one shot and bring the auto-hidden table back.
-                Check(State(game, 2) == aa + 1 && overlay.TableVisible, name + ": thả Space bắn đúng một lần, bảng trở lại");
+                Check(State(game, 2) == shotsBefore + 1 && overlay.TableVisible, name + ": thả Space bắn đúng một lần, bảng trở lại");
 
                 // F8 is a toggle, so two press/release pairs test hiding and then showing all
                 // overlay windows.
@@ -353,7 +353,7 @@ internal static class OverlayDemo
 
     private static void TestFreePositions(nint game, OverlayController overlay, string data)
     {
-        Native.SendMessage(game, Configure, (nint)100, 0);
+        Native.SendMessage(game, Configure, 100, 0);
         // null clears the simulated scale, so positions here use the real screen scale.
         overlay.DemoDpiScale = null;
         SetForegroundWindow(game); Pump(250);
@@ -513,24 +513,23 @@ internal static class OverlayDemo
     private static void Shot(nint game, string path, OverlayController? overlay = null)
     {
         Pump(80);
-        Rectangle clientScreen = Native.WindowRect(game);
-        Rectangle size = clientScreen;
+        Rectangle windowRect = Native.WindowRect(game);
         Rectangle visible = DwmGetWindowAttribute(game, 9 /*DWMWA_EXTENDED_FRAME_BOUNDS*/, out Native.RECT frame,
-            Marshal.SizeOf<Native.RECT>()) == 0 ? frame.ToRectangle() : clientScreen;
-        using Bitmap client = new(size.Width, size.Height, PixelFormat.Format32bppArgb);
-        using (Graphics graphics = Graphics.FromImage(client))
+            Marshal.SizeOf<Native.RECT>()) == 0 ? frame.ToRectangle() : windowRect;
+        using Bitmap capture = new(windowRect.Width, windowRect.Height, PixelFormat.Format32bppArgb);
+        using (Graphics graphics = Graphics.FromImage(capture))
         {
             nint hdc = graphics.GetHdc();
             // Flags 0 make PrintWindow send WM_PRINT, which FakeGameForm.WndProc handles by
             // painting the frame and the shifted client.
             try { if (!PrintWindow(game, hdc, 0)) throw new InvalidOperationException("Không chụp được cửa sổ QA"); }
             finally { graphics.ReleaseHdc(hdc); }
-            overlay?.DrawForDemo(graphics, clientScreen.Location);
+            overlay?.DrawForDemo(graphics, windowRect.Location);
         }
         // Keeps the crop inside the captured bitmap. A frame at (40,40) sized 1000×625 in a window
         // at (32,33) is cut from bitmap offset (8,7).
-        visible.Intersect(clientScreen);
-        using Bitmap png = client.Clone(new Rectangle(visible.Left - clientScreen.Left, visible.Top - clientScreen.Top,
+        visible.Intersect(windowRect);
+        using Bitmap png = capture.Clone(new Rectangle(visible.Left - windowRect.Left, visible.Top - windowRect.Top,
             visible.Width, visible.Height), PixelFormat.Format32bppArgb);
         png.Save(path, ImageFormat.Png);
     }
