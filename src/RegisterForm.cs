@@ -178,7 +178,7 @@ namespace SolvoVel
                     Visible = false
                 });
 
-            TextBox Box(bool password = false, int max = 128)
+            TextBox Box(bool password = false, int max = RegisterValidator.InputMaxChars)
                 => Add(flow, new TextBox
                 {
                     Width = ContentWidth,

@@ -33,8 +33,8 @@ namespace SolvoVel
             if (input == null || input.Length > InputMaxChars) return null;
             // Lowercasing comes before matching, so "User_01" becomes "user_01" and passes, and
             // callers get back this normalized form rather than the raw input.
-            var n = input.Trim().ToLowerInvariant();
-            return UserNamePattern.IsMatch(n) ? n : null;
+            var normalized = input.Trim().ToLowerInvariant();
+            return UserNamePattern.IsMatch(normalized) ? normalized : null;
         }
 
         /// <summary>필드별 검증 오류 메시지(로컬라이즈 key로 얻음). 비어 있으면 통과.</summary>
