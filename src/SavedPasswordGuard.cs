@@ -58,7 +58,4 @@ namespace SolvoVel
             return string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
         }
     }
-
-    /// <summary>파워 슬라이드 한 칸(각도, 힘).</summary>
-    public readonly record struct ShotCell(int Angle, int Force);
 }

@@ -414,3 +414,6 @@ public sealed class RulerSpec
         };
     }
 }
+
+/// <summary>파워 슬라이드 한 칸(각도, 힘).</summary>
+public readonly record struct ShotCell(int Angle, int Force);
