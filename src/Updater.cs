@@ -182,7 +182,7 @@ public sealed class Updater
         Directory.CreateDirectory(download);
         // The file name carries the remote version, so a later download of the same version
         // overwrites the same files.
-        var file = Path.Combine(download, $"{"SolvoVel"}-{remote}.zip");
+        var file = Path.Combine(download, $"SolvoVel-{remote}.zip");
         // The .sig is written before the package. Both are written only after the hash and
         // signature checks pass, and Apply refuses a package whose .sig is missing.
         WriteAtomic(file + ".sig", sig); // chỉ ghi sau khi gói đã được kiểm
@@ -354,7 +354,7 @@ public sealed class Updater
         }
         // With expectExact set, a stream that ended early, or a body without Content-Length whose
         // length differs, also fails here.
-        if (expectExact is { } ex && ms.Length != ex) // kết thúc giữa chừng / thừa byte
+        if (expectExact is { } expected && ms.Length != expected) // kết thúc giữa chừng / thừa byte
         {
             throw new UpdateException("Kích thước tải về khác khai báo.");
         }
